@@ -393,10 +393,7 @@ namespace VelraTro.Security.Hardware.MIRIREN
             {
                 if (item.NoAlarm)
                 {
-                    // The closed record is written directly and also published, so it is stored by
-                    // both paths before UpdateAsync runs.
                     alarm.EndTime = item.Time;
-                    result = await ExecuteAsync(ALARM_LOG, alarm);
                     await _capPublisher.PublishAsync("WritePowerAlarmLogByMIRIREN", alarm);
 
                     result = true;

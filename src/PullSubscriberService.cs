@@ -2,6 +2,7 @@ using DotNetCore.CAP;
 using VelraTro.CAP;
 using VelraTro.Model;
 using System.Threading.Tasks;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using VelraTro.Services;
@@ -21,12 +22,12 @@ namespace VelraTro.Security.Hardware.MIRIREN
     /// <inheritdoc cref="IPullSubscriberService" />
     public class PullSubscriberService : BaseSubscriberService, IPullSubscriberService
     {
-        private static readonly Uri BASE_URL = new Uri("https://iot.devicecloud.example/");
-        private static readonly Uri BASE_4G_URL = new Uri("http://4g.devicecloud.example:8889/");
+        private readonly Uri BASE_URL;
+        private readonly Uri BASE_4G_URL;
 
         private readonly ILogger _logger;
         private readonly IServiceProvider _provider;
-        private readonly ICapPublisher _capPublisher;
+        private readonly VelraTro.CAP.ICapPublisher _capPublisher;
         private readonly IHttpClientFactory _httpClientFactory;
         private readonly PropertyInfo[] _properties;
         private readonly XmlSerializer _xmlSerializer;
@@ -42,13 +43,16 @@ namespace VelraTro.Security.Hardware.MIRIREN
         /// <param name="logger">日志</param>
         /// <param name="capPublisher">事件总线发布者</param>
         /// <param name="provider">服务提供者</param>
-        public PullSubscriberService(ILogger<PullSubscriberService> logger, ICapPublisher capPublisher, IServiceProvider provider, IHttpClientFactory httpClientFactory)
+        public PullSubscriberService(ILogger<PullSubscriberService> logger, VelraTro.CAP.ICapPublisher capPublisher, IServiceProvider provider, IHttpClientFactory httpClientFactory)
             : base(provider)
         {
             _logger = logger;
             _provider = provider;
             _capPublisher = capPublisher;
             _httpClientFactory = httpClientFactory;
+            IConfiguration configuration = provider.GetService<IConfiguration>();
+            BASE_URL = new Uri(configuration?["MIRIREN:BASE_URL"] ?? "https://iot.devicecloud.example/");
+            BASE_4G_URL = new Uri(configuration?["MIRIREN:BASE_4G_URL"] ?? "http://4g.devicecloud.example:8889/");
             _properties = typeof(EnvironmentItem).GetProperties(BindingFlags.Instance | BindingFlags.Public);
             _xmlSerializer = new XmlSerializer(typeof(EnvironmentDocument));
         }
