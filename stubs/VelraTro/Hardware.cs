@@ -25,8 +25,7 @@ namespace VelraTro.Security.Model
     [AttributeUsage(AttributeTargets.Class)]
     public class HardwareVersionAttribute : Attribute
     {
-        public HardwareVersionAttribute(string version) { Version = version; }
-        public string Version { get; }
+        public HardwareVersionAttribute(string version) { }
     }
 
     public abstract class HardwareServiceBase
