@@ -117,7 +117,7 @@ namespace VelraTro.Security.Hardware.MIRIREN
 
                 // Alarm levels are written onto the item before it is published, so the stored
                 // realtime record carries the graded levels and NoAlarm.
-                await SetAlarmAsync(item);
+                if (!await SetAlarmAsync(item)) throw new FailException("写入电箱报警数据失败");
 
                 // Storage goes through a second topic rather than a direct call. A failed write
                 // then throws in its own handler and does not roll back the alarm work already

@@ -107,7 +107,7 @@ namespace VelraTro.Security.Hardware.MIRIREN
                         }
                     }
 
-                    await SetAlarmAsync(item);
+                    if (!await SetAlarmAsync(item)) throw new FailException("写入环境监测报警数据失败");
 
                     await _capPublisher.PublishAsync("WriteEnvironmentRealtimeByMIRIREN", item);
                 }

@@ -46,7 +46,7 @@ namespace VelraTro.Security.Hardware.MIRIREN.ModelBinding
         {
             try
             {
-                using (var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }))
+                using (var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null }, new XmlParserContext(null, null, null, XmlSpace.None, encoding)))
                 {
                     return Task.FromResult(ModelBindingResult.Success(_serializer.Deserialize(reader)));
                 }
