@@ -442,8 +442,8 @@ namespace VelraTro.Security.Hardware.MIRIREN
         {
             // The service is looked up on every call by device type and producer code. The
             // hardware service decides what to do from dataType.
-            HardwareServiceBase servce = _provider.GetHardwareService(new DeviceModel { DeviceType = DeviceType.Power, ProducerCode = "MIRIREN" });
-            var obj = await servce.ExecuteAsync(dataType, model);
+            HardwareServiceBase service = _provider.GetHardwareService(new DeviceModel { DeviceType = DeviceType.Power, ProducerCode = "MIRIREN" });
+            var obj = await service.ExecuteAsync(dataType, model);
             // The service result is converted to bool. Any result that does not convert to true is
             // treated by the callers as a failed write.
             return obj.ChangeType<bool>();

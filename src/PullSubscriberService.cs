@@ -378,8 +378,8 @@ namespace VelraTro.Security.Hardware.MIRIREN
 
         private async Task<bool> ExecuteAsync<TModel>(string dataType, TModel model, DeviceType type) where TModel : IHardwareEntity
         {
-            HardwareServiceBase servce = _provider.GetHardwareService(new DeviceModel() { DeviceType = type, ProducerCode = ProviderName });
-            object obj = await (Task<object>)servce.ExecuteAsync<TModel>(dataType, model);
+            HardwareServiceBase service = _provider.GetHardwareService(new DeviceModel() { DeviceType = type, ProducerCode = ProviderName });
+            object obj = await (Task<object>)service.ExecuteAsync<TModel>(dataType, model);
             return obj.ChangeType<bool>();
         }
 
