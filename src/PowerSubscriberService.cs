@@ -371,8 +371,6 @@ namespace VelraTro.Security.Hardware.MIRIREN
                 changeLog.AlarmAction = alarmLevel == AlarmLevel.Alarm ? AlarmAction.Warn : AlarmAction.Release;
 
                 await _capPublisher.PublishAsync("WritePowerAlarmStatusChangeLogByMIRIREN", changeLog);
-
-                return true;
             }
 
             return true;
@@ -432,9 +430,7 @@ namespace VelraTro.Security.Hardware.MIRIREN
 
             // No open record and no alarm means there is nothing to store, and that counts as
             // success.
-            result = true;
-
-            return result;
+            return true;
         }
 
         async Task<bool> ExecuteAsync<TModel>(string dataType, TModel model)
@@ -455,10 +451,9 @@ namespace VelraTro.Security.Hardware.MIRIREN
         /// </summary>
         AlarmLevel MaxLevel(AlarmLevel first, AlarmLevel second)
         {
-            AlarmLevel alarmLevel = first;
-            if (first == AlarmLevel.Alarm) return alarmLevel;
+            if (first == AlarmLevel.Alarm) return first;
 
-            if (second == AlarmLevel.Alarm) { alarmLevel = second; return alarmLevel; }
+            if (second == AlarmLevel.Alarm) return second;
 
             return (AlarmLevel)Math.Max((int)first, (int)second);
         }

@@ -91,15 +91,12 @@ namespace VelraTro.Security.Hardware.MIRIREN
                         Time = DateTime.ParseExact(document.Item.LastUpdateTime, "yyyy.MM.dd HH:mm:ss", CultureInfo.InvariantCulture),
                     };
 
-                    PropertyInfo property = null;
-                    string name = string.Empty;
                     foreach (var sensor in document.Item.Sensors)
                     {
                         if (sensor.HasVal() && sensor.Value.HasVal())
                         {
-                            name = sensor.Name;
-                            property = _properties.FirstOrDefault(p => p.Name.Equals(sensor.Name, StringComparison.OrdinalIgnoreCase));
-                            if (property.IsEmpty() && name.Equals("AudioDB", StringComparison.OrdinalIgnoreCase)) property = _properties.FirstOrDefault(p => p.Name.Equals("Noise", StringComparison.OrdinalIgnoreCase));
+                            PropertyInfo property = _properties.FirstOrDefault(p => p.Name.Equals(sensor.Name, StringComparison.OrdinalIgnoreCase));
+                            if (property.IsEmpty() && sensor.Name.Equals("AudioDB", StringComparison.OrdinalIgnoreCase)) property = _properties.FirstOrDefault(p => p.Name.Equals("Noise", StringComparison.OrdinalIgnoreCase));
                             if (property.HasVal())
                             {
                                 property.SetValue(item, sensor.Value.ChangeType(property.PropertyType));
@@ -372,26 +369,20 @@ namespace VelraTro.Security.Hardware.MIRIREN
                     return await deviceAlarmHandle.UpdateAsync(alarm);
                 }
             }
-            result = true;
-            return result;
+            return true;
         }
 
         private async Task<bool> ExecuteAsync<TModel>(string dataType, TModel model, DeviceType type) where TModel : IHardwareEntity
         {
             HardwareServiceBase service = _provider.GetHardwareService(new DeviceModel() { DeviceType = type, ProducerCode = ProviderName });
-            object obj = await (Task<object>)service.ExecuteAsync<TModel>(dataType, model);
+            object obj = await service.ExecuteAsync(dataType, model);
             return obj.ChangeType<bool>();
         }
 
         private AlarmLevel MaxLevel(AlarmLevel first, AlarmLevel second)
         {
-            AlarmLevel current = first;
-            if (first == AlarmLevel.Alarm) return current;
-            if (second == AlarmLevel.Alarm)
-            {
-                current = second;
-                return current;
-            }
+            if (first == AlarmLevel.Alarm) return first;
+            if (second == AlarmLevel.Alarm) return second;
             return (AlarmLevel)Math.Max((int)first, (int)second);
         }
     }
